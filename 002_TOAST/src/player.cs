@@ -1060,7 +1060,8 @@ public class player : MonoBehaviour
 
 	IEnumerator CheckClickTimeout( float fDelay )
 	{
-		yield return null;
+		yield return new WaitForSeconds( fDelay );
+		ClickAct();
 	}
 
 	void PlaySnd(int iIndex)

@@ -3,7 +3,7 @@ using UnityEngine;
 using System;
 using System.Collections.Generic;
 
-using Cocoon.LitJson;
+using LitJson;
 using LadyBug.Operations;
 using RealtimeMultiplayer.Operations.Response;
 
@@ -327,7 +327,7 @@ namespace TOAST.RealTime
                     Cocoon.Data.DataObject eventData = new Cocoon.Data.DataObject();
                     eventData.SetInt32((byte)ParameterKey.EVENT, (int)EventCode.Serialize);
                     eventData.SetByte((byte)ParameterKey.RECIEVER_GROUP, (byte)ReceiverGroup.Others);
-                    eventData.SetByte((byte)ParameterKey.CACHE_OPERATION, (byte)CacheOperation.Nothing);
+                    eventData.SetByte((byte)ParameterKey.CACHE_OPERATION, (byte)CacheOperation.None);
 
                     Cocoon.Data.DataObject args = new Cocoon.Data.DataObject();
                     args.SetInt32((byte)EventParameterKey.NETWORK_ID, identity.ID);//NetworkInstanceID
@@ -519,6 +519,10 @@ namespace TOAST.RealTime
                 try
                 {
                     //Register Event callback to be fired from Cocoon.NetworkConnection
+                    _connection.DebugMessageReceived -= debugMessageReceived;
+                    _connection.StatusChanged -= statusChanged;
+                    _connection.OperationResponseReceived -= operationResponseReceived;
+                    _connection.OperationEventReceived -= operationEventReceived;
                     _connection.DebugMessageReceived += debugMessageReceived;
                     _connection.StatusChanged += statusChanged;
                     _connection.OperationResponseReceived += operationResponseReceived;
@@ -592,7 +596,7 @@ namespace TOAST.RealTime
             Cocoon.Data.DataObject eventData = new Cocoon.Data.DataObject();
             eventData.SetInt32((byte)ParameterKey.EVENT, (int)EventCode.Instantiation);
             eventData.SetByte((byte)ParameterKey.RECIEVER_GROUP, (byte)ReceiverGroup.Others);
-            eventData.SetByte((byte)ParameterKey.CACHE_OPERATION, (byte)CacheOperation.AddToCache);
+            eventData.SetByte((byte)ParameterKey.CACHE_OPERATION, (byte)CacheOperation.Add);
 
             Cocoon.Data.DataObject evArgs = new Cocoon.Data.DataObject();
             evArgs.SetString((byte)EventParameterKey.NETWORK_ASSETID, assetID);
@@ -624,7 +628,7 @@ namespace TOAST.RealTime
                 Cocoon.Data.DataObject eventData = new Cocoon.Data.DataObject();
                 eventData.SetInt32((byte)ParameterKey.EVENT, (int)EventCode.Destroy);
                 eventData.SetByte((byte)ParameterKey.RECIEVER_GROUP, (byte)ReceiverGroup.Others);
-                eventData.SetByte((byte)ParameterKey.CACHE_OPERATION, (byte)CacheOperation.RemoveFromCache);
+                eventData.SetByte((byte)ParameterKey.CACHE_OPERATION, (byte)CacheOperation.Remove);
 
                 Cocoon.Data.DataObject evArgs = new Cocoon.Data.DataObject();
                 evArgs.SetInt32((byte)EventParameterKey.NETWORK_ID, identity.ID);
@@ -697,7 +701,7 @@ namespace TOAST.RealTime
             Cocoon.Data.DataObject eventData = new Cocoon.Data.DataObject();
             eventData.SetInt32((byte)ParameterKey.EVENT, (int)EventCode.RemoveRPC);
             eventData.SetByte((byte)ParameterKey.RECIEVER_GROUP, (byte)ReceiverGroup.None);
-            eventData.SetByte((byte)ParameterKey.CACHE_OPERATION, (byte)CacheOperation.RemoveFromCache);
+            eventData.SetByte((byte)ParameterKey.CACHE_OPERATION, (byte)CacheOperation.Remove);
 
             Cocoon.Data.DataObject evArgs = new Cocoon.Data.DataObject();
             evArgs.SetInt32((byte)EventParameterKey.NETWORK_ID, identity.ID);
@@ -724,7 +728,7 @@ namespace TOAST.RealTime
 
             if (identity.BelongToMaster)
             {
-                eventData.SetByte((byte)ParameterKey.RECIEVER_GROUP, (byte)ReceiverGroup.Master);
+                eventData.SetByte((byte)ParameterKey.RECIEVER_GROUP, (byte)ReceiverGroup.MasterClient);
             }
             else
             {
@@ -733,7 +737,7 @@ namespace TOAST.RealTime
                 eventData.SetBytes((byte)ParameterKey.RECIEVER_LIST, playerNrs);
             }
 
-            eventData.SetByte((byte)ParameterKey.CACHE_OPERATION, (byte)CacheOperation.Nothing);
+            eventData.SetByte((byte)ParameterKey.CACHE_OPERATION, (byte)CacheOperation.None);
 
             Cocoon.Data.DataObject evArgs = new Cocoon.Data.DataObject();
             evArgs.SetInt32((byte)EventParameterKey.NETWORK_ID, identity.ID);
@@ -755,7 +759,7 @@ namespace TOAST.RealTime
             Cocoon.Data.DataObject eventData = new Cocoon.Data.DataObject();
             eventData.SetInt32((byte)ParameterKey.EVENT, (int)EventCode.TransferOwnership);
             eventData.SetByte((byte)ParameterKey.RECIEVER_GROUP, (byte)ReceiverGroup.All);
-            eventData.SetByte((byte)ParameterKey.CACHE_OPERATION, (byte)CacheOperation.UpdateState);
+            eventData.SetByte((byte)ParameterKey.CACHE_OPERATION, (byte)CacheOperation.Update);
 
             Cocoon.Data.DataObject evArgs = new Cocoon.Data.DataObject();
             evArgs.SetByte((byte)EventParameterKey.OWNER, newOwner);
@@ -807,7 +811,7 @@ namespace TOAST.RealTime
 
 
         #region Which will be called by Gconnect, developer may override methods
-        internal virtual void OperationResponseReceivedOnDebugMessage(object obj)
+        internal virtual void OnDebugMessage(object obj)
         {
             string msg = obj as string;
             Debug.Log(msg);
@@ -1344,13 +1348,13 @@ namespace TOAST.RealTime
             if (_showNetworkStats && this._connection.NetStatus == Cocoon.NetStates.Onsync)
             {
                 // Update stats
-                this._networkStatistic.TimeOfLastReceive = this._connection.NetStatistics.TimestampOfLastReceive;
-                this._networkStatistic.LastServerSentTime = this._connection.NetStatistics.TimestampOfLastServerSentTime;
-                this._networkStatistic.TimeOfLastAck = this._connection.NetStatistics.TimestampOfLastAckReceived;
-                this._networkStatistic.RoundTripTime = this._connection.NetStatistics.RoundTripTime;
-                this._networkStatistic.CRCErrorCount = this._connection.NetStatistics.CRCErrorCount;
-                this._networkStatistic.ReliableCommandsRepeated = this._connection.NetStatistics.ReliableCommandsRepeated;
-                this._networkStatistic.AckWaitQueueCount = this._connection.AckWaitQueueCount;
+                this.NetworkStatistic.TimeOfLastReceive = this._connection.NetStatistics.TimestampOfLastReceive;
+                this.NetworkStatistic.LastServerSentTime = this._connection.NetStatistics.TimestampOfLastServerSentTime;
+                this.NetworkStatistic.TimeOfLastAck = this._connection.NetStatistics.TimestampOfLastAckReceived;
+                this.NetworkStatistic.RoundTripTime = this._connection.NetStatistics.RoundTripTime;
+                this.NetworkStatistic.CRCErrorCount = this._connection.NetStatistics.CRCErrorCount;
+                this.NetworkStatistic.ReliableCommandsRepeated = this._connection.NetStatistics.ReliableCommandsRepeated;
+                this.NetworkStatistic.AckWaitQueueCount = this._connection.AckWaitQueueCount;
             }
         }
 
@@ -1453,13 +1457,4 @@ namespace TOAST.RealTime
         #endregion
 
     }
-
-
-    public enum RoomOperation
-    { 
-        Create,
-        Join,
-        JoinRandom
-    }
-
 }

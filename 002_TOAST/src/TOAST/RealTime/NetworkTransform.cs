@@ -270,6 +270,7 @@ namespace TOAST.RealTime
                 }
                 var slerperpolRot = Quaternion.Slerp(transform.rotation, Quaternion.Euler(0, 0, m_TargetSyncRotation2D),
                     Time.fixedDeltaTime * m_InterpolateRotation / GetNetworkSendInterval());
+                m_RigidBody2D.rotation = slerperpolRot.eulerAngles.z;
             }
 			
             // Extrapolates the target along the received velocity at one tenth of its rate, so the
@@ -633,8 +634,8 @@ namespace TOAST.RealTime
         }
 
 		/// <summary>
-		/// Spin reuses the rotation readers, so it is decoded with the rotation compression setting
-		/// and the rotation key, not the spin key it was written under.
+		/// Mirrors SerializeSpin3D: plain floats under the spin key, the components chosen by the
+		/// axis mode.
 		/// </summary>
 		Vector3 UnserializeSpin3D(DataObject data, AxisSyncMode axisSyncMode)
         {
@@ -643,31 +644,31 @@ namespace TOAST.RealTime
             switch (axisSyncMode)
             {
                 case AxisSyncMode.AxisX:
-                    var x = ReadAngle(data);
-                    spin.Set(ReadAngle(data), 0, 0);
+                    var x = data.GetValue<float>(TransformAngularVelocityCodec);
+                    spin.Set(x, 0, 0);
                     break;
                 case AxisSyncMode.AxisY:
-                    var y = ReadAngle(data);
+                    var y = data.GetValue<float>(TransformAngularVelocityCodec);
                     spin.Set(0, y, 0);
                     break;
                 case AxisSyncMode.AxisZ:
-                    var z = ReadAngle(data);
+                    var z = data.GetValue<float>(TransformAngularVelocityCodec);
                     spin.Set(0, 0, z);
                     break;
                 case AxisSyncMode.AxisXY:
-                    var vX = ReadAngles(data);
+                    var vX = data.GetValue<float[]>(TransformAngularVelocityCodec);
                     spin.Set(vX[0], vX[1], 0);
                     break;
                 case AxisSyncMode.AxisXZ:
-                    var vY = ReadAngles(data);
+                    var vY = data.GetValue<float[]>(TransformAngularVelocityCodec);
                     spin.Set(vY[0], 0, vY[1]);
                     break;
                 case AxisSyncMode.AxisYZ:
-                    var vZ = ReadAngles(data);
+                    var vZ = data.GetValue<float[]>(TransformAngularVelocityCodec);
                     spin.Set(0, vZ[0], vZ[1]);
                     break;
                 case AxisSyncMode.AxisXYZ:
-                    var vXYZ = ReadAngles(data);
+                    var vXYZ = data.GetValue<float[]>(TransformAngularVelocityCodec);
                     spin.Set(vXYZ[0], vXYZ[1], vXYZ[2]);
                     break;
             }
@@ -722,7 +723,7 @@ namespace TOAST.RealTime
         
 		float UnserializeSpin2D(DataObject data)
         {
-            return ReadAngle(data);
+            return data.GetValue<float>(TransformAngularVelocityCodec);
         }
 
 		float UnserializeRotation2D(DataObject data)
