@@ -220,10 +220,12 @@ public class NetworkManagerTests : NetworkScene
         Engine.PressButton("Disconnect");
         Run(() => Engine.GuiButtons.Contains("Connect"));
         Assert.Equal("Status: None", Engine.GuiLabels[0]);
+        manager.ShowNetworkStats = true;
         Engine.PressButton("Connect");
         Run(() => RealTimeNetwork.NetStatus == NetStates.RoomAssigned);
         Thread.Sleep(100);
         Engine.Run(0.2f);
+        Assert.Contains(Engine.GuiLabels, label => label.StartsWith("Round Trip Time: "));
         Assert.True(manager.IsMaster);
         Assert.Equal(new[] { "OnConnected", "OnJoinedGame", "OnDisconnected", "OnConnected", "OnJoinedGame" }, Calls);
     }

@@ -16,7 +16,7 @@ namespace TOAST.RealTime
         private GameStates _gameState = GameStates.LEAVEGAME;
 
         //Stats
-        private NetworkStats _networkStatistic;
+        private NetworkStats _networkStatistic = new NetworkStats();
 
         // Connection object for talking with game server through Gconnect library
         private Cocoon.NetworkConnection _connection;
@@ -1348,13 +1348,13 @@ namespace TOAST.RealTime
             if (_showNetworkStats && this._connection.NetStatus == Cocoon.NetStates.Onsync)
             {
                 // Update stats
-                this.NetworkStatistic.TimeOfLastReceive = this._connection.NetStatistics.TimestampOfLastReceive;
-                this.NetworkStatistic.LastServerSentTime = this._connection.NetStatistics.TimestampOfLastServerSentTime;
-                this.NetworkStatistic.TimeOfLastAck = this._connection.NetStatistics.TimestampOfLastAckReceived;
-                this.NetworkStatistic.RoundTripTime = this._connection.NetStatistics.RoundTripTime;
-                this.NetworkStatistic.CRCErrorCount = this._connection.NetStatistics.CRCErrorCount;
-                this.NetworkStatistic.ReliableCommandsRepeated = this._connection.NetStatistics.ReliableCommandsRepeated;
-                this.NetworkStatistic.AckWaitQueueCount = this._connection.AckWaitQueueCount;
+                this._networkStatistic.TimeOfLastReceive = this._connection.NetStatistics.TimestampOfLastReceive;
+                this._networkStatistic.LastServerSentTime = this._connection.NetStatistics.TimestampOfLastServerSentTime;
+                this._networkStatistic.TimeOfLastAck = this._connection.NetStatistics.TimestampOfLastAckReceived;
+                this._networkStatistic.RoundTripTime = this._connection.NetStatistics.RoundTripTime;
+                this._networkStatistic.CRCErrorCount = this._connection.NetStatistics.CRCErrorCount;
+                this._networkStatistic.ReliableCommandsRepeated = this._connection.NetStatistics.ReliableCommandsRepeated;
+                this._networkStatistic.AckWaitQueueCount = this._connection.AckWaitQueueCount;
             }
         }
 
