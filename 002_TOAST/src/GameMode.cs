@@ -1,5 +1,5 @@
 /// <summary>
-/// Game-wide settings: iMode 1 against the computer, 2 and 3 the harder and the online game;
+/// Game-wide settings: iMode 1 against the computer, 2 two players on one screen, 3 online;
 /// myIndex the local player's index online (1 throws first); iCatchBallCount catches this round.
 /// </summary>
 public static class GameMode
