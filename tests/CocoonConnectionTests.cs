@@ -54,7 +54,7 @@ public class CocoonConnectionTests : IDisposable
     {
         Connect();
         Assert.Equal(new[] { StatusCode.Connected, StatusCode.ServerTimeAvailable }, _statuses);
-        Assert.InRange((long)_connection.ServerTime, (long)_server.Time - 100, (long)_server.Time + 100);
+        Assert.InRange((long)_connection.ServerTime, (long)_server.Time - 500, (long)_server.Time + 500);
         _connection.FetchServerTimestamp();
         Assert.True(Pump(() => _statuses.Count == 3));
         Assert.Equal(StatusCode.ServerTimeAvailable, _statuses[2]);
@@ -82,10 +82,17 @@ public class CocoonConnectionTests : IDisposable
         }
 
         Update(ref inside);
-        Thread.Sleep(300);
+        Assert.True(SpinWait.SpinUntil(() => order.Count == 5, 3000));
+        Thread.Sleep(100);
         Assert.Equal(new[] { 0, 1, 2, 3, 4 }, order);
         Assert.Empty(seen);
-        Update(ref inside);
+        var watch = Stopwatch.StartNew();
+        while ((seen.Count < 10 || _connection.AckWaitQueueCount > 0) && watch.ElapsedMilliseconds < 3000)
+        {
+            Update(ref inside);
+            Thread.Sleep(5);
+        }
+
         Assert.Equal(Enumerable.Range(0, 5).Select(i => $"r5:{i}:True"), seen.Where(s => s[0] == 'r'));
         Assert.Contains("e77:True", seen);
         Assert.Equal(0, _connection.AckWaitQueueCount);

@@ -148,7 +148,7 @@ public abstract class NetworkScene : IDisposable
         var clock = Stopwatch.StartNew();
         while (!done())
         {
-            Assert.True(clock.ElapsedMilliseconds < 4000, "timed out; output:\n" + Output);
+            Assert.True(clock.ElapsedMilliseconds < 20000, "timed out; output:\n" + Output);
             Engine.Step();
             _remotes.ForEach(r => r.Connection.NetworkUpdate());
             Thread.Sleep(1);

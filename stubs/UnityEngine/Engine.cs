@@ -59,7 +59,6 @@ namespace UnityEngine
                     DestroyNow(g);
                 }
             }
-            Application.loadedLevel = index;
             Application.loadedLevelName = name;
             int first = _objects.Count;
             _loading = true;
@@ -200,7 +199,6 @@ namespace UnityEngine
             Physics.Reset();
             Resources.Clear();
             Apple.ReplayKit.ReplayKit.Reset();
-            Application.loadedLevel = -1;
             Application.loadedLevelName = "";
         }
 

@@ -39,7 +39,7 @@ namespace UnityEngine
 
         public bool activeSelf => _active;
 
-        public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        internal bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         /// <summary>Activating wakes (Awake) the components that have not woken yet.</summary>
         public void SetActive(bool value)

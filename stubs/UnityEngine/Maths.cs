@@ -143,7 +143,7 @@ namespace UnityEngine
             return d < 0 ? d + 360f : d + 0f;
         }
 
-        public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
+        internal static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
 
         /// <summary>Spherical interpolation along the shorter arc, t clamped to [0, 1].</summary>
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
@@ -183,12 +183,12 @@ namespace UnityEngine
     /// <summary>Float maths helpers.</summary>
     public static class Mathf
     {
-        public const float Deg2Rad = MathF.PI / 180f;
-        public const float Rad2Deg = 180f / MathF.PI;
+        internal const float Deg2Rad = MathF.PI / 180f;
+        internal const float Rad2Deg = 180f / MathF.PI;
 
         public static float Abs(float f) => Math.Abs(f);
 
-        public static float Clamp01(float v) => Math.Clamp(v, 0f, 1f);
+        internal static float Clamp01(float v) => Math.Clamp(v, 0f, 1f);
 
         /// <summary>a + (b - a) * t with t clamped to [0, 1].</summary>
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);

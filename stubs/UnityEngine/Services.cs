@@ -22,8 +22,6 @@ namespace UnityEngine
     /// <summary>Levels, built by what the start registered with <see cref="Engine.RegisterLevel"/>.</summary>
     public static class Application
     {
-        public static int loadedLevel { get; internal set; } = -1;
-
         public static string loadedLevelName { get; internal set; } = "";
 
         /// <summary>Loads the level at the end of the frame.</summary>
@@ -83,7 +81,7 @@ namespace UnityEngine
             });
         }
 
-        public bool isDone => _task.IsCompleted;
+        internal bool isDone => _task.IsCompleted;
 
         /// <summary>Null while running or on success; else the status line or the failure.</summary>
         public string error => isDone ? _error : null;
