@@ -209,8 +209,8 @@ public static class Scene
         string arg = w.Length > 1 ? w[1] : "";
         switch (w[0])
         {
-            case "act":
-                player p = Player(int.Parse(arg));
+            case "act" when int.TryParse(arg, out int index) && index is 0 or 1:
+                player p = Player(index);
                 if (p.m_btnSprite.enabled)
                 {
                     p.ClickAct();
@@ -235,8 +235,8 @@ public static class Scene
             case "show":
                 Console.WriteLine(Show());
                 break;
-            case "wait":
-                return float.Parse(arg, System.Globalization.CultureInfo.InvariantCulture);
+            case "wait" when float.TryParse(arg, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float seconds):
+                return seconds;
             case "quit":
                 return -1;
             case "":

@@ -114,6 +114,8 @@ namespace UnityEngine
             GUI._labels = new List<string>();
             GUI._buttons = new List<string>();
             CallAll("OnGUI");
+            GUI._presses.Clear();
+            GUI._typed.Clear();
             GuiLabels = GUI._labels;
             GuiButtons = GUI._buttons;
             for (int i = 0; i < _doomed.Count; i++)
@@ -156,10 +158,10 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>The next GUI.Button drawn with this text returns true, once.</summary>
+        /// <summary>A GUI.Button drawn with this text in the next frame's OnGUI returns true, once; the press is gone after that frame.</summary>
         public static void PressButton(string label) => GUI._presses.Add(label);
 
-        /// <summary>The next GUI.TextField drawn returns this text, once (texts queue in order).</summary>
+        /// <summary>The next frame's GUI.TextField returns this text, once (texts queue in order); it is gone after that frame.</summary>
         public static void TypeText(string text) => GUI._typed.Enqueue(text);
 
         /// <summary>Sends OnApplicationQuit to the active objects.</summary>

@@ -122,14 +122,14 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text) => _labels.Add(text);
 
-        /// <summary>True once for a press queued with Engine.PressButton(text).</summary>
+        /// <summary>True once for a press of this frame made with Engine.PressButton(text).</summary>
         public static bool Button(Rect position, string text)
         {
             _buttons.Add(text);
             return _presses.Remove(text);
         }
 
-        /// <summary>Returns the next text queued with Engine.TypeText, else the text given.</summary>
+        /// <summary>Returns the next text of this frame typed with Engine.TypeText, else the text given.</summary>
         public static string TextField(Rect position, string text) => _typed.Count > 0 ? _typed.Dequeue() : text;
     }
 }
