@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using Cocoon.Data;
 using TOAST.RealTime;
@@ -61,6 +62,11 @@ public class NetworkManagerEventsTests : NetworkScene
         bob.Raise(EventCode.RequestOwnership, request, ReceiverGroup.MasterClient);
         Run(() => ballIdentity.OwnerPlayerNr == 2 && bob.Got(EventCode.TransferOwnership).Any());
         Assert.Equal(2, bob.Got(EventCode.TransferOwnership).Single().GetValue<byte>((byte)EventParameterKey.OWNER));
+        ball.transform.position = new Vector3(9, 9, 9);
+        var clock = Stopwatch.StartNew();
+        Run(() => clock.ElapsedMilliseconds > 500);
+        Assert.DoesNotContain(bob.Got(EventCode.Serialize), s => Position(s) == new Vector3(9, 9, 9));
+        Assert.False(ball.GetComponent<NetworkTransform>().hasAuthority);
 
         bob.Raise(EventCode.Destroy, Destroy(2000001, 1));
         Run(() => Output.Contains("Invalid network destroy"));
@@ -98,6 +104,22 @@ public class NetworkManagerEventsTests : NetworkScene
         Assert.Equal("left 1, master 2", ball.GetComponent<Probe>().Seen.Last());
         Assert.Equal(new byte[] { 2 }, manager._roomInfo.Players.Keys);
         Run(() => Output.Contains("Receive TransferOwnership"));
+        Assert.True(ball.GetComponent<NetworkTransform>().hasAuthority);
+    }
+
+    [Fact]
+    public void RemoveRpcLeavesTheObjectsOtherCachedRpcsForALaterJoiner()
+    {
+        GameObject ball = Ball();
+        NetworkManager manager = Join("alice");
+        NetworkIdentity ballIdentity = ball.GetComponent<NetworkIdentity>();
+        manager.RPC(ballIdentity, "Mark", new DataObject(), CacheOperation.Add);
+        manager.RPC(ballIdentity, "Keep", new DataObject(), CacheOperation.Add);
+        manager.RemoveRPC(ballIdentity, "Mark");
+        Run(() => Output.Contains("raised event RemoveRPC"));
+        Remote bob = Other("bob");
+        Run(() => bob.Got(EventCode.RPC).Any());
+        Assert.Equal("Keep", bob.Got(EventCode.RPC).Single().GetValue<string>((byte)EventParameterKey.NETWORK_BEHAVIOURID));
     }
 
     private static GameObject Ball()

@@ -189,7 +189,9 @@ namespace GameServer
                     room.Cache.Add(data);
                     break;
                 case CacheOperation.Remove:
-                    room.Cache.RemoveAll(c => Arg<int>(c, EventParameterKey.NETWORK_ID, -2) == id);
+                    string method = Arg<string>(data, EventParameterKey.NETWORK_BEHAVIOURID, null);
+                    room.Cache.RemoveAll(c => Arg<int>(c, EventParameterKey.NETWORK_ID, -2) == id
+                        && (method == null || Arg<string>(c, EventParameterKey.NETWORK_BEHAVIOURID, null) == method));
                     break;
                 case CacheOperation.Update:
                     foreach (DataObject cached in room.Cache.Where(c => Arg<int>(c, EventParameterKey.NETWORK_ID, -2) == id))

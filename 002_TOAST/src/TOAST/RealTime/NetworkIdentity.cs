@@ -89,7 +89,7 @@ namespace TOAST.RealTime
 
         /// <summary>
         /// This client sends the object's state: its local player owns it, or it belongs to the
-        /// master and the local player is the master.
+        /// master, no player holds it and the local player is the master.
         /// </summary>
         public bool hasAuthority
         {
@@ -98,7 +98,7 @@ namespace TOAST.RealTime
                 NetworkManager manager = RealTimeNetwork.Manager;
                 Player local = manager == null ? null : manager.LocalPlayer;
                 return local != null && Identity != null &&
-                    (Identity.OwnerPlayerNr == local.PlayerNr || (Identity.BelongToMaster && local.IsMaster));
+                    (Identity.OwnerPlayerNr == local.PlayerNr || (Identity.BelongToMaster && !Identity.LocalPlayerAuthority && local.IsMaster));
             }
         }
 

@@ -302,7 +302,7 @@ namespace TOAST.RealTime
                 NetworkIdentity identity = networkIden.Value;
 
                 //Check permission
-                if (identity.OwnerPlayerNr != LocalPlayer.PlayerNr && !(IsMaster && identity.BelongToMaster))
+                if (identity.OwnerPlayerNr != LocalPlayer.PlayerNr && !(IsMaster && identity.BelongToMaster && !identity.LocalPlayerAuthority))
                     continue;
 
                 foreach (var networkBehav in identity.Behaviors)
