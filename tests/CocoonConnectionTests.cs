@@ -50,6 +50,27 @@ public class CocoonConnectionTests : IDisposable
     }
 
     [Fact]
+    public void DatagramOutOfLengthRangeIsDroppedAndUdpSocketGoesOnReceiving()
+    {
+        using (var peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+        using (var socket = new UdpSocket())
+        {
+            var broker = new Broker { RemoteEndPoint = (IPEndPoint)peer.Client.LocalEndPoint };
+            socket.SetBroker(broker, SocketState.CONNECTING);
+            Assert.True(socket.Prepare());
+            Assert.True(socket.Send(new byte[UdpPeer.MTU_HEADER_LENGTH]));
+            peer.Client.ReceiveTimeout = 2000;
+            var from = new IPEndPoint(IPAddress.Any, 0);
+            peer.Receive(ref from);
+            peer.Send(new byte[3], 3, from);
+            peer.Send(new byte[UdpPeer.MTU + 1], UdpPeer.MTU + 1, from);
+            peer.Send(new byte[UdpPeer.MTU_HEADER_LENGTH + 1], UdpPeer.MTU_HEADER_LENGTH + 1, from);
+            Assert.True(broker.Received.TryTake(out byte[] kept, 2000));
+            Assert.Equal(UdpPeer.MTU_HEADER_LENGTH + 1, kept.Length);
+        }
+    }
+
+    [Fact]
     public void ConnectGoesConnectedThenOnsyncWithServerTime()
     {
         Connect();

@@ -181,13 +181,16 @@ namespace Cocoon.Network
             }
 
             // inproc을 위해 방어함.
+            // A datagram out of range is dropped; receiving goes on.
             if (data == null || data.Length < UdpPeer.MTU_HEADER_LENGTH || data.Length > UdpPeer.MTU)  
             {
-                throw new Exception(string.Format("The length of received data[{0}] is out of range between {1} and {2}", data.Length, UdpPeer.MTU_HEADER_LENGTH, UdpPeer.MTU));
+                _broker.Debug(LogFilter.FilterLevel.Error, string.Format("The length of received data[{0}] is out of range between {1} and {2}", data.Length, UdpPeer.MTU_HEADER_LENGTH, UdpPeer.MTU));
             }
-            
-            var ms = new MemoryStream(data);
-            _broker.OnRecv(ms);
+            else
+            {
+                var ms = new MemoryStream(data);
+                _broker.OnRecv(ms);
+            }
             
             lock (syncRoot)
             {
@@ -213,9 +216,11 @@ namespace Cocoon.Network
                     byte[] data = _sock.Receive(ref source);
                   
                     // inproc을 위해 방어함.
+                    // A datagram out of range is dropped; the loop goes on receiving.
                     if (data == null || data.Length < UdpPeer.MTU_HEADER_LENGTH || data.Length > UdpPeer.MTU)
                     {
-                        throw new Exception(string.Format("The length of received data[{0}] is out of range between {1} and {2}", data.Length, UdpPeer.MTU_HEADER_LENGTH, UdpPeer.MTU));
+                        _broker.Debug(LogFilter.FilterLevel.Error, string.Format("The length of received data[{0}] is out of range between {1} and {2}", data.Length, UdpPeer.MTU_HEADER_LENGTH, UdpPeer.MTU));
+                        continue;
                     }
 
                     var ms = new MemoryStream(data);
