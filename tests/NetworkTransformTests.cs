@@ -131,23 +131,25 @@ public class NetworkTransformTests : IDisposable
         Assert.Equal(45f, to.rigidbody2D.rotation, 0);
     }
 
-    [Fact]
-    public void Rotation2DConvergesUnderInterpolation()
+    [Theory]
+    [InlineData(Mode.SyncRigidbody2D)]
+    [InlineData(Mode.SyncCharacterController)] // turning in place, with no movement to interpolate
+    public void RotationConvergesUnderInterpolation(Mode mode)
     {
-        NetworkTransform from = Make(Mode.SyncRigidbody2D, Axis.AxisZ);
-        NetworkTransform to = Make(Mode.SyncRigidbody2D, Axis.AxisZ);
+        NetworkTransform from = Make(mode, Axis.AxisZ);
+        NetworkTransform to = Make(mode, Axis.AxisZ);
         to.interpolateRotation = 1;
         Assert.True(NetworkIdentityManager.Register(to.gameObject, 2)); // a network object of another player
-        from.rigidbody2D.rotation = 90f;
+        from.transform.rotation = Quaternion.Euler(0, 0, 90f);
 
         Sync(from, to);
-        Assert.Equal(0f, to.rigidbody2D.rotation, 3); // not snapped: it is interpolated
+        Assert.Equal(0f, to.transform.rotation.eulerAngles.z, 3); // not snapped: it is interpolated
 
         Engine.Step(0.1f);
-        float early = to.rigidbody2D.rotation;
+        float early = to.transform.rotation.eulerAngles.z;
         Assert.InRange(early, 1f, 89f);
         Engine.Run(1f);
 
-        Assert.Equal(90f, to.rigidbody2D.rotation, 0);
+        Assert.Equal(90f, to.transform.rotation.eulerAngles.z, 0);
     }
 }

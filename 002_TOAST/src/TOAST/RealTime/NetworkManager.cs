@@ -474,11 +474,15 @@ namespace TOAST.RealTime
                 catch (Exception ex)
                 {
                     Debug.LogErrorFormat("Exception [{0}] : {1}\n{2}", ex, ex.Message, www.text);
+
+                    SendListener(GOCallbacks.OnFailedToConnect);
                 }
             }
             else
             {
                 Debug.LogError(string.Format("Http Error : {0}", www.error));
+
+                SendListener(GOCallbacks.OnFailedToConnect);
             }
         }
 
@@ -494,8 +498,8 @@ namespace TOAST.RealTime
 
             NetworkIdentityIDs.Init();
 
-            if (LogLevel != _logLevel)
-                _logLevel = LogLevel;
+            if (Cocoon.LogFilter.current != _logLevel)
+                LogLevel = _logLevel;
 
             if (_connection.NetStatus == Cocoon.NetStates.None)
             {
@@ -875,7 +879,7 @@ namespace TOAST.RealTime
             requestData.SetString((Byte)ParameterKey.ROOM_TYPE, _roomType);
             requestData.SetInt32((Byte)ParameterKey.MAX_PLAYER, _maxPlayer);
             requestData.SetBoolean((byte)ParameterKey.ROOM_ENABLE, true);
-            requestData.SetBoolean((byte)ParameterKey.ROOM_REOPEN, true);
+            requestData.SetBoolean((byte)ParameterKey.ROOM_REOPEN, _reopen);
             requestData.SetBoolean((byte)ParameterKey.ROOM_VISIBLE, true);
             Cocoon.Data.DataObject userInfo = new Cocoon.Data.DataObject();
             userInfo.SetString((byte)ParameterKey.NICK_NAME, _nickName);
@@ -915,7 +919,7 @@ namespace TOAST.RealTime
             requestData.SetString((Byte)ParameterKey.ROOM_TYPE, _roomType);
             requestData.SetInt32((Byte)ParameterKey.MAX_PLAYER, _maxPlayer);
             requestData.SetBoolean((byte)ParameterKey.ROOM_ENABLE, true);
-            requestData.SetBoolean((byte)ParameterKey.ROOM_REOPEN, true);
+            requestData.SetBoolean((byte)ParameterKey.ROOM_REOPEN, _reopen);
             requestData.SetBoolean((byte)ParameterKey.ROOM_VISIBLE, true);
             Cocoon.Data.DataObject userInfo = new Cocoon.Data.DataObject();
             userInfo.SetString((byte)ParameterKey.NICK_NAME, _nickName);

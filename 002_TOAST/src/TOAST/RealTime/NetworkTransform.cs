@@ -213,12 +213,19 @@ namespace TOAST.RealTime
         }
 
 		/// <summary>
-		/// Applies one fixed step of the precomputed per-step offset, then, once a full send
-		/// interval has passed without new data, moves by whatever distance remains so the copy
-		/// ends on the target.
+		/// Turns toward the received rotation, applies one fixed step of the precomputed per-step
+		/// offset, then, once a full send interval has passed without new data, moves by whatever
+		/// distance remains so the copy ends on the target.
 		/// </summary>
 		private void InterpolateTransformModeCharacterController()
         {
+            if (interpolateRotation != 0)
+            {
+                // The factor of 10 makes rotation converge about ten times faster per second than
+                // interpolateRotation alone.
+                transform.rotation = Quaternion.Slerp(transform.rotation, m_TargetSyncRotation3D, Time.fixedDeltaTime * m_InterpolateRotation * 10);
+            }
+
 			if (m_FixedPosDiff == Vector3.zero)
 				return;
 
@@ -227,13 +234,6 @@ namespace TOAST.RealTime
 				m_CharacterController.Move(m_FixedPosDiff * m_InterpolateMovement);
             }
 			
-            if (interpolateRotation != 0)
-            {
-                // The factor of 10 makes rotation converge about ten times faster per second than
-                // interpolateRotation alone.
-                transform.rotation = Quaternion.Slerp(transform.rotation, m_TargetSyncRotation3D, Time.fixedDeltaTime * m_InterpolateRotation * 10);
-            }
-
             if (Time.time - m_LastClientSyncTime > GetNetworkSendInterval())
             {
                 m_FixedPosDiff = Vector3.zero;
