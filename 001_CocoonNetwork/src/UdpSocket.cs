@@ -11,7 +11,7 @@ namespace Cocoon.Network
     {
         protected readonly object syncRoot = new object();
 
-        protected int _state = 4;
+        protected int _state = (int)SocketState.DISCONNECTED;
         protected INetworkBroker _broker;
         protected Thread _recvThread = null;
 

@@ -84,7 +84,7 @@ namespace TOAST.RealTime
         /// None is pinned to 0, which is default(int). An event code that was never set therefore
         /// reads as None.
         /// </summary>
-        None = default(int),
+        None = 0,
         /// <summary>
         /// The following codes count up from 1 in the order listed. Inserting or reordering a
         /// member shifts every later code on the wire.

@@ -1123,7 +1123,6 @@ namespace TOAST.RealTime
                 }
             }
 
-            GameObject[] players = GameObject.FindGameObjectsWithTag("Player");
             sendLeaveMessage(playerNr, newMaster);
         }
 
@@ -1193,9 +1192,9 @@ namespace TOAST.RealTime
                         GameObject prefab = _spawnPrefabCache[assetID];
                         GameObject gameObject = (UnityEngine.Object.Instantiate(prefab, position, rotation) as GameObject);
 
-                        NetworkIdentity testIden = gameObject.GetComponent<NetworkIdentity>();
-                        testIden.ID = networkID;
-                        testIden.OwnerPlayerNr = networkOwner;
+                        NetworkIdentity spawnedIdentity = gameObject.GetComponent<NetworkIdentity>();
+                        spawnedIdentity.ID = networkID;
+                        spawnedIdentity.OwnerPlayerNr = networkOwner;
 
                         Debug.Log("Instantiate");
                         if (!NetworkIdentityManager.Register(gameObject, networkOwner))
@@ -1277,7 +1276,7 @@ namespace TOAST.RealTime
                             NetworkIdentity identity = NetworkIdentityManager.Networkidentities[networkInstanceID];
                             // Check permission
                             if ((identity.OwnerPlayerNr == LocalPlayer.PlayerNr) || // Request self
-                                (identity.OwnerPlayerNr == 0 && IsMaster)) // Request master
+                                (identity.OwnerPlayerNr == Player.MasterNr && IsMaster)) // Request master
                             {
                                 TransferOwnership(identity, newOwner);
                             }
