@@ -214,7 +214,7 @@ public class BallCollision : MonoBehaviour {
                 GameObject.Find("Main Camera").GetComponent<ShakeScript>().DoShake();
                 // This only affects the next StartFlyingBall.
                 m_bBallOverLimit = true;
-                PlaySnd(4);
+                PlaySnd((int)SND.fly4);
             }
             
 
@@ -229,7 +229,7 @@ public class BallCollision : MonoBehaviour {
                 m_ballEffect[2].gameObject.SetActive(false);
                 m_ballEffect[0].gameObject.SetActive(false);
                 m_ballEffect[1].gameObject.SetActive(false);
-                PlaySnd(3);
+                PlaySnd((int)SND.fly3);
             }
         }
         else if (v > 150.0f)
@@ -242,7 +242,7 @@ public class BallCollision : MonoBehaviour {
                 m_ballEffect[2].gameObject.SetActive(true);
                 m_ballEffect[0].gameObject.SetActive(false);
                 m_ballEffect[1].gameObject.SetActive(false);
-                PlaySnd(2);
+                PlaySnd((int)SND.fly2);
             }
         }
         else if (v > 50.0f)
@@ -253,7 +253,7 @@ public class BallCollision : MonoBehaviour {
                 m_iBallEffect = 1;
                 m_ballEffect[1].gameObject.SetActive(true);
                 m_ballEffect[0].gameObject.SetActive(false);
-                PlaySnd(1);
+                PlaySnd((int)SND.fly);
             }
         }
 
@@ -486,7 +486,7 @@ public class BallCollision : MonoBehaviour {
             {
                 if(coll.gameObject.tag == "wood_box" || coll.gameObject.tag == "stone_box" )
                 {
-                    PlaySnd(12);
+                    PlaySnd((int)SND.boxcrash);
                     Vector3 v;
                     int icnt = 5;
                     if (coll.gameObject.tag == "wood_box")

@@ -31,8 +31,8 @@ internal enum SND
     v_catch_11,
 
     /// <summary>
-    /// Hit voices are 25 to 28; BrokenBone picks them with Random.Range(25, 29), upper bound
-    /// exclusive.
+    /// Hit voices are 25 to 28; BrokenBone picks one with Random.Range(v_hit_1, v_hit_4 + 1),
+    /// upper bound exclusive.
     /// </summary>
     v_hit_1=25,
     v_hit_2,

@@ -217,15 +217,15 @@ public class player : MonoBehaviour
 
 			if (m_iIndex == 1)
 			{
-				SetBone(2, true, 270);
-				SetBone(3, true, 270);
-				SetBone(10, true, 240);
+				SetBone((int)BONE.UPPER_ARM_L, true, 270);
+				SetBone((int)BONE.ARM_L, true, 270);
+				SetBone((int)BONE.HAND_L, true, 240);
 			}
 			else
 			{
-				SetBone(2, true, 90);
-				SetBone(3, true, 90);
-				SetBone(10, true, 117);
+				SetBone((int)BONE.UPPER_ARM_L, true, 90);
+				SetBone((int)BONE.ARM_L, true, 90);
+				SetBone((int)BONE.HAND_L, true, 117);
 			}
 			// Started by name so ClickCatch can stop it with StopCoroutine("CatchMotionEnd").
 			StartCoroutine("CatchMotionEnd");
@@ -237,10 +237,10 @@ public class player : MonoBehaviour
 		yield return new WaitForSeconds(0.3f);
 		m_bCatchEnable = false;
 		// freeze해제
-		SetBoneFreez(2, false);
-		SetBoneFreez(3, false);
+		SetBoneFreez((int)BONE.UPPER_ARM_L, false);
+		SetBoneFreez((int)BONE.ARM_L, false);
 
-		SetBoneFreez(10, false);
+		SetBoneFreez((int)BONE.HAND_L, false);
 
 		yield return new WaitForSeconds(1f);
 		m_bCatchEnableButton = false;
@@ -254,26 +254,26 @@ public class player : MonoBehaviour
 		m_bCatchEnableButton = false;
 		m_bCatchEnable = false;
 
-		SetBoneAngle(1, 0); // 00)머리
+		SetBoneAngle((int)BONE.HEAD, 0); // 00)머리
 		if (m_iIndex == 1) // 좌
 		{
-			SetBone(4, true, 252);
-			SetBone(5, true, 0);
-			SetBone(8, true, 0);
-			SetBone(9, true, 90);
+			SetBone((int)BONE.UPPER_REG_L, true, 252);
+			SetBone((int)BONE.REG_L, true, 0);
+			SetBone((int)BONE.UPPER_REG_R, true, 0);
+			SetBone((int)BONE.REG_R, true, 90);
 		}else
 		{
-			SetBone(4, true, 104);
-			SetBone(5, true, 0);
-			SetBone(8, true, 0);
-			SetBone(9, true, 272);
+			SetBone((int)BONE.UPPER_REG_L, true, 104);
+			SetBone((int)BONE.REG_L, true, 0);
+			SetBone((int)BONE.UPPER_REG_R, true, 0);
+			SetBone((int)BONE.REG_R, true, 272);
 		}
 		// Arm joints are released so the arms hang freely in the catch pose.
-		SetBoneFreez(2, false);
-		SetBoneFreez(3, false);
+		SetBoneFreez((int)BONE.UPPER_ARM_L, false);
+		SetBoneFreez((int)BONE.ARM_L, false);
 
-		SetBone(0, true, 0); // 00)몸
-		SetBoneAngle(14, 0);
+		SetBone((int)BONE.BODY, true, 0); // 00)몸
+		SetBoneAngle((int)BONE.NECK, 0);
 
 		m_btnSprite.sprite = m_sprBtnImage[1];
 	}
@@ -293,15 +293,15 @@ public class player : MonoBehaviour
 			m_iStat = 1;
 		}
 
-		SetBone(4, true, -10);
-		SetBone(5, true, -10);
-		SetBone(8, true, 10);
-		SetBone(9, true, 10);
-		SetBone(0, true, 0); // 00)몸
-		SetBone( 6, false, 275 );
-		SetBone( 7, false, 322 );
-		SetBoneFreez(2, false);
-		SetBoneFreez(3, false);
+		SetBone((int)BONE.UPPER_REG_L, true, -10);
+		SetBone((int)BONE.REG_L, true, -10);
+		SetBone((int)BONE.UPPER_REG_R, true, 10);
+		SetBone((int)BONE.REG_R, true, 10);
+		SetBone((int)BONE.BODY, true, 0); // 00)몸
+		SetBone( (int)BONE.UPPER_ARM_R, false, 275 );
+		SetBone( (int)BONE.ARM_R, false, 322 );
+		SetBoneFreez((int)BONE.UPPER_ARM_L, false);
+		SetBoneFreez((int)BONE.ARM_L, false);
 	}
 
 	IEnumerator StartClickReady()
@@ -318,19 +318,19 @@ public class player : MonoBehaviour
 
 		ShowSmog(true);
 
-		SetBone(0, true, 0); 
+		SetBone((int)BONE.BODY, true, 0); 
 
-		SetBoneFreez(0, false);
+		SetBoneFreez((int)BONE.BODY, false);
 
-		SetBoneFreez(2, false);
-		SetBoneFreez(3, true);
+		SetBoneFreez((int)BONE.UPPER_ARM_L, false);
+		SetBoneFreez((int)BONE.ARM_L, true);
 		if (m_iIndex == 1)
 		{
-			SetBoneFreez(9, false);
+			SetBoneFreez((int)BONE.REG_R, false);
 		}
 		else
 		{
-			SetBone(9, false, 0);
+			SetBone((int)BONE.REG_R, false, 0);
 		}
 		StartCoroutine(CatchEnd());
 		m_bCatch = true;
@@ -344,7 +344,7 @@ public class player : MonoBehaviour
 		if ( iRand == 0)
 		{
 			// Covers BONE values 0..13 only; NECK and HIP keep their constraints.
-			for (int iBone = 0; iBone < 14; iBone++)
+			for (int iBone = 0; iBone < (int)BONE.NECK; iBone++)
 			{
 				m_bone[iBone].GetComponent<Rigidbody2D>().constraints = RigidbodyConstraints2D.None;
 				SetBoneAngle(iBone, 0);
@@ -367,29 +367,29 @@ public class player : MonoBehaviour
 
 			if (m_iIndex == 1)
 			{
-				SetBone(2, true, 230);
-				SetBone(3, true, 171);
+				SetBone((int)BONE.UPPER_ARM_L, true, 230);
+				SetBone((int)BONE.ARM_L, true, 171);
 			}
 			else
 			{
-				SetBone(2, true, 162);
-				SetBone(3, true, 162);
-				SetBone(10, true, 162);
+				SetBone((int)BONE.UPPER_ARM_L, true, 162);
+				SetBone((int)BONE.ARM_L, true, 162);
+				SetBone((int)BONE.HAND_L, true, 162);
 			}
 			yield return new WaitForSeconds(0.2f);
 
 			PlaySnd( (int)SND.bone );
 
-			SetBoneFreez(2, false);
-			SetBoneFreez(3, false);
-			SetBoneFreez(10, false);
+			SetBoneFreez((int)BONE.UPPER_ARM_L, false);
+			SetBoneFreez((int)BONE.ARM_L, false);
+			SetBoneFreez((int)BONE.HAND_L, false);
 
 			yield return new WaitForSeconds(1f);
 
 			int iSndNr = Random.Range( (int)SND.v_catch_1, (int)SND.v_catch_11 + 1);
 			PlaySnd( iSndNr );
 
-			for (int iBone = 0; iBone < 14; iBone++)
+			for (int iBone = 0; iBone < (int)BONE.NECK; iBone++)
 			{
 				m_bone[iBone].GetComponent<Rigidbody2D>().constraints = RigidbodyConstraints2D.None;
 				if (m_iIndex == 1)
@@ -425,9 +425,9 @@ public class player : MonoBehaviour
 	public void ClickReady()
 	{
 		m_bAttack = true;
-		SetBone(6, true, 183); 
-		SetBone(7, true, 183); 
-		SetBone(11, true, 183);  
+		SetBone((int)BONE.UPPER_ARM_R, true, 183); 
+		SetBone((int)BONE.ARM_R, true, 183); 
+		SetBone((int)BONE.HAND_R, true, 183);  
 		StartCoroutine(Ready());
 
 	}
@@ -441,35 +441,35 @@ public class player : MonoBehaviour
 		PlaySnd( (int)SND.handball );
 
 		yield return new WaitForSeconds(0.2f); 
-		SetBoneFreez(6, true);
-		SetBoneFreez(7, true);
-		SetBoneFreez(11, true); 
+		SetBoneFreez((int)BONE.UPPER_ARM_R, true);
+		SetBoneFreez((int)BONE.ARM_R, true);
+		SetBoneFreez((int)BONE.HAND_R, true); 
 		yield return new WaitForSeconds(0.4f);
 
 		if (m_iIndex == 1)
 		{
-			SetBone(0, true, -31); 
-			SetBone(4, true, 224); 
-			SetBone(8, true, 10);  
-			SetBone(9, true, 10);
-			SetBone(6, true, 100); 
-			SetBone(14, false, 0); 
-			SetBone(13, false, 0);
-			SetBone(1, true, 20);
-			SetBone( 12, true, 0 );
+			SetBone((int)BONE.BODY, true, -31); 
+			SetBone((int)BONE.UPPER_REG_L, true, 224); 
+			SetBone((int)BONE.UPPER_REG_R, true, 10);  
+			SetBone((int)BONE.REG_R, true, 10);
+			SetBone((int)BONE.UPPER_ARM_R, true, 100); 
+			SetBone((int)BONE.NECK, false, 0); 
+			SetBone((int)BONE.SHOES_R, false, 0);
+			SetBone((int)BONE.HEAD, true, 20);
+			SetBone( (int)BONE.SHOES_L, true, 0 );
 
 		}
 		else
 		{
-			SetBone(0, true, 21); 
-			SetBone(4, true, 110); 
-			SetBone(8, true, 7);  
-			SetBone(9, true, 0);
-			SetBone(6, true, 292); 
-			SetBone(14, false, 25); 
-			SetBone(13, false, 0);
-			SetBone(1, true, 43);
-			SetBone( 12, true, 0 );
+			SetBone((int)BONE.BODY, true, 21); 
+			SetBone((int)BONE.UPPER_REG_L, true, 110); 
+			SetBone((int)BONE.UPPER_REG_R, true, 7);  
+			SetBone((int)BONE.REG_R, true, 0);
+			SetBone((int)BONE.UPPER_ARM_R, true, 292); 
+			SetBone((int)BONE.NECK, false, 25); 
+			SetBone((int)BONE.SHOES_R, false, 0);
+			SetBone((int)BONE.HEAD, true, 43);
+			SetBone( (int)BONE.SHOES_L, true, 0 );
 		}
 
 		StartCoroutine(ThrowBall());
@@ -480,37 +480,37 @@ public class player : MonoBehaviour
 		yield return new WaitForSeconds(0.2f); 
 		if (m_iIndex == 1)
 		{
-			SetBone(0, true, 52); 
-			SetBone(4, true, 349); 
-			SetBone(5, true, 349);
-			SetBone(8, true, 101); 
-			SetBone(9, true, 153); 
-			SetBone( 6, true, 275 );
-			SetBone( 7, true, 322 );
+			SetBone((int)BONE.BODY, true, 52); 
+			SetBone((int)BONE.UPPER_REG_L, true, 349); 
+			SetBone((int)BONE.REG_L, true, 349);
+			SetBone((int)BONE.UPPER_REG_R, true, 101); 
+			SetBone((int)BONE.REG_R, true, 153); 
+			SetBone( (int)BONE.UPPER_ARM_R, true, 275 );
+			SetBone( (int)BONE.ARM_R, true, 322 );
 		}
 		else
 		{
-			SetBone(0, true, 316); 
-			SetBone(4, true, 52); 
-			SetBone(5, true, 0);
-			SetBone(8, true, 275); 
-			SetBone(9, true, 200); 
+			SetBone((int)BONE.BODY, true, 316); 
+			SetBone((int)BONE.UPPER_REG_L, true, 52); 
+			SetBone((int)BONE.REG_L, true, 0);
+			SetBone((int)BONE.UPPER_REG_R, true, 275); 
+			SetBone((int)BONE.REG_R, true, 200); 
 
-			SetBone(6, true, 83);
-			SetBone(7, true, 89);
-			SetBone(11, true, 96);
+			SetBone((int)BONE.UPPER_ARM_R, true, 83);
+			SetBone((int)BONE.ARM_R, true, 89);
+			SetBone((int)BONE.HAND_R, true, 96);
 
-			SetBone(14, false, 0); 
-			SetBone(13, false, 0);
-			SetBone(1, true, 0);
-			SetBone( 12, true, 0 );
+			SetBone((int)BONE.NECK, false, 0); 
+			SetBone((int)BONE.SHOES_R, false, 0);
+			SetBone((int)BONE.HEAD, true, 0);
+			SetBone( (int)BONE.SHOES_L, true, 0 );
 		}
-		SetBone(1, false, 0);
+		SetBone((int)BONE.HEAD, false, 0);
 
-		StartCoroutine(bivration());
+		StartCoroutine(Vibration());
 	}
 
-	IEnumerator bivration()
+	IEnumerator Vibration()
 	{
 		PlaySnd( (int)SND.bone );
 
@@ -525,19 +525,19 @@ public class player : MonoBehaviour
 		yield return new WaitForSeconds(0.1f); 
 		m_bone[(int)BONE.HAND_R].GetComponent<Rigidbody2D>().constraints = RigidbodyConstraints2D.None;
 		m_bone[(int)BONE.BODY].GetComponent<Rigidbody2D>().constraints = RigidbodyConstraints2D.None;
-		SetBoneFreez(12, false);
+		SetBoneFreez((int)BONE.SHOES_L, false);
 		if (m_iIndex == 1)
 		{
-			SetBone(0, false, 52);
+			SetBone((int)BONE.BODY, false, 52);
 		}
 		else
 		{
-			SetBone(1, false, -10);
-			SetBoneFreez(0, false);
+			SetBone((int)BONE.HEAD, false, -10);
+			SetBoneFreez((int)BONE.BODY, false);
 		}
 
 		// Unfreezes bones 0..14, leaving HIP as it was.
-		for (int iBone = 0; iBone < 15; iBone++)
+		for (int iBone = 0; iBone < (int)BONE.HIP; iBone++)
 		{
 			m_bone[iBone].GetComponent<Rigidbody2D>().freezeRotation = false;
 		}
@@ -569,7 +569,7 @@ public class player : MonoBehaviour
 
 	void SetBoneFreez(int iType, bool bFreez)
 	{
-		if (m_bBonePartsConnect[(int)iType])
+		if (m_bBonePartsConnect[iType])
 		{
 			// A shoe or lower leg is left unchanged once a part above it in the same leg is
 			// broken.
@@ -603,13 +603,13 @@ public class player : MonoBehaviour
 					return;
 				}
 			}
-			m_bone[(int)iType].GetComponent<Rigidbody2D>().freezeRotation = bFreez;
+			m_bone[iType].GetComponent<Rigidbody2D>().freezeRotation = bFreez;
 		}
 	}
 
 	void SetBoneAngle(int iType, float angle)
 	{
-		m_bone[(int)iType].localRotation = Quaternion.Euler(0, 0, angle);
+		m_bone[iType].localRotation = Quaternion.Euler(0, 0, angle);
 	}
 	void SetBone(int iType, bool bFreez, float angle)
 	{
@@ -625,8 +625,8 @@ public class player : MonoBehaviour
 		{
 			// Lerp starts from the quaternion's z component, not an angle, and exits only on exact
 			// equality.
-			float fAngle = Mathf.Lerp(m_bone[(int)iType].localRotation.z, angle, 0.1f);
-			m_bone[(int)iType].localRotation = Quaternion.Euler(0, 0, fAngle);
+			float fAngle = Mathf.Lerp(m_bone[iType].localRotation.z, angle, 0.1f);
+			m_bone[iType].localRotation = Quaternion.Euler(0, 0, fAngle);
 
 			if (fAngle == angle)
 			{
@@ -649,14 +649,14 @@ public class player : MonoBehaviour
 	public void ClickHitFly()
 	{
 		Debug.Log("GameMode.iMode="+GameMode.iMode);
-		PlaySnd(6);
+		PlaySnd( (int)SND.hit2 );
 
 		m_btnSprite.sprite = m_sprBtnImage[2];
 		ClickStand();
 		m_iStat = -1;
 
 		// Only BONE values 0..9 get rotation unfrozen, so hands, shoes, neck and hip keep theirs.
-		for (int i = 0; i < 10; i++)
+		for (int i = 0; i < (int)BONE.HAND_L; i++)
 		{
 			m_bone[i].GetComponent<Rigidbody2D>().freezeRotation = false;
 		}
@@ -674,7 +674,7 @@ public class player : MonoBehaviour
 		yield return new WaitForSeconds(0.1f);
 		// Groups of three: left leg, right leg, left arm; index 9 is HEAD, which ends the round;
 		// 10..12 the right arm.
-		int[] dd = new int[] 
+		int[] iBreakParts = new int[] 
 			{(int)BONE.UPPER_REG_L , (int)BONE.REG_L, (int)BONE.SHOES_L,
 				(int)BONE.UPPER_REG_R , (int)BONE.REG_R, (int)BONE.SHOES_R,
 				(int)BONE.UPPER_ARM_L, (int)BONE.ARM_L, (int)BONE.HAND_L,
@@ -693,23 +693,23 @@ public class player : MonoBehaviour
 				// right-arm parts.
 				r = Random.Range(iPart*3, 3 + iPart*3);
 
-				HingeJoint2D hinge5 = m_bone[dd[r]].GetComponent<HingeJoint2D>();
+				HingeJoint2D hinge5 = m_bone[iBreakParts[r]].GetComponent<HingeJoint2D>();
 				if (hinge5)
 				{
 					hinge5.enabled = false;
 				}
-				Debug.Log("BrokenBone = " + dd[r]);
-				m_bBonePartsConnect [dd[r]] = false;
+				Debug.Log("BrokenBone = " + iBreakParts[r]);
+				m_bBonePartsConnect [iBreakParts[r]] = false;
 			}
 
 			if (Random.Range(0, 5) == 0)
 			{
-				HingeJoint2D hinge5 = m_bone[dd[9]].GetComponent<HingeJoint2D>();
+				HingeJoint2D hinge5 = m_bone[iBreakParts[9]].GetComponent<HingeJoint2D>();
 				if (hinge5)
 				{
 					hinge5.enabled = false;
 				}
-				m_bBonePartsConnect [dd[9]] = false;
+				m_bBonePartsConnect [iBreakParts[9]] = false;
 			}
 
 
@@ -717,7 +717,7 @@ public class player : MonoBehaviour
 			m_bGameOver = true;
 			yield return new WaitForSeconds(1f);
 
-			int iSnd = Random.Range(25, 29);
+			int iSnd = Random.Range( (int)SND.v_hit_1, (int)SND.v_hit_4 + 1);
 			PlaySnd(iSnd);
 
 			yield return new WaitForSeconds(2f);
@@ -740,9 +740,9 @@ public class player : MonoBehaviour
 			else if (m_iHitCount >= 2)
 			{
 				bool bLeftArmLive = false;
-				if( m_bBonePartsConnect [ dd[6] ]  &&
-				    m_bBonePartsConnect [ dd[7] ] &&
-				    m_bBonePartsConnect [ dd[8] ])
+				if( m_bBonePartsConnect [ iBreakParts[6] ]  &&
+				    m_bBonePartsConnect [ iBreakParts[7] ] &&
+				    m_bBonePartsConnect [ iBreakParts[8] ])
 				{
 					bLeftArmLive = true;
 				}
@@ -767,14 +767,14 @@ public class player : MonoBehaviour
 				m_bGameOver = true;
 			}
 			
-			HingeJoint2D hinge = m_bone[dd[r]].GetComponent<HingeJoint2D>();
+			HingeJoint2D hinge = m_bone[iBreakParts[r]].GetComponent<HingeJoint2D>();
 			if (hinge)
 			{
 				hinge.enabled = false;
 			}
-			Debug.Log("BrokenBone = " + dd[r]);
+			Debug.Log("BrokenBone = " + iBreakParts[r]);
 
-			m_bBonePartsConnect [dd[r]] = false;
+			m_bBonePartsConnect [iBreakParts[r]] = false;
 
 			// 파츠 연쇄 부셔짐
 			int r2 = 0;
@@ -788,12 +788,12 @@ public class player : MonoBehaviour
 					{
 						r2 = Random.Range(10, 13);
 
-						HingeJoint2D hinge2 = m_bone[dd[r2]].GetComponent<HingeJoint2D>();
+						HingeJoint2D hinge2 = m_bone[iBreakParts[r2]].GetComponent<HingeJoint2D>();
 						if (hinge2)
 						{
 							hinge2.enabled = false;
 						}
-						m_bBonePartsConnect[ dd[r2] ] = false;
+						m_bBonePartsConnect[ iBreakParts[r2] ] = false;
 					}
 					else
 					{
@@ -806,12 +806,12 @@ public class player : MonoBehaviour
 							r2 = Random.Range(0, 9);
 						}
 
-						HingeJoint2D hinge2 = m_bone[dd[r2]].GetComponent<HingeJoint2D>();
+						HingeJoint2D hinge2 = m_bone[iBreakParts[r2]].GetComponent<HingeJoint2D>();
 						if (hinge2)
 						{
 							hinge2.enabled = false;
 						}
-						m_bBonePartsConnect[ dd[r2] ] = false;
+						m_bBonePartsConnect[ iBreakParts[r2] ] = false;
 					}
 				}
 			}
@@ -823,12 +823,12 @@ public class player : MonoBehaviour
 			}
 			else if(m_iHitCount >= 2)
 			{
-				HingeJoint2D hinge5 = m_bone[dd[9]].GetComponent<HingeJoint2D>();
+				HingeJoint2D hinge5 = m_bone[iBreakParts[9]].GetComponent<HingeJoint2D>();
 				if (hinge5)
 				{
 					hinge5.enabled = false;
 				}
-				m_bBonePartsConnect [dd[9]] = false;
+				m_bBonePartsConnect [iBreakParts[9]] = false;
 
 				m_iHitCount = 5;
 				m_bGameOver = true;
@@ -912,32 +912,32 @@ public class player : MonoBehaviour
 
 	public int IsEnableParts()
 	{
-		int[] a = new int[] {(int)BONE.UPPER_REG_L , (int)BONE.REG_L , (int)BONE.SHOES_L ,
+		int[] iLegParts = new int[] {(int)BONE.UPPER_REG_L , (int)BONE.REG_L , (int)BONE.SHOES_L ,
 			(int)BONE.UPPER_REG_R , (int)BONE.REG_R ,(int)BONE.SHOES_R , (int)BONE.HIP };
 
-		int iReturn = a[6];
-		if (m_bBonePartsConnect[ a[0]])
+		int iReturn = iLegParts[6];
+		if (m_bBonePartsConnect[ iLegParts[0]])
 		{
-			iReturn = a[0];
-			if (m_bBonePartsConnect[ a[1] ])
+			iReturn = iLegParts[0];
+			if (m_bBonePartsConnect[ iLegParts[1] ])
 			{
-				iReturn = a[1];
-				if (m_bBonePartsConnect[ a[2] ])
+				iReturn = iLegParts[1];
+				if (m_bBonePartsConnect[ iLegParts[2] ])
 				{
-					iReturn = a[2];
+					iReturn = iLegParts[2];
 					return iReturn;
 				}
 			}
 		}
-		if (m_bBonePartsConnect[ a[3] ])
+		if (m_bBonePartsConnect[ iLegParts[3] ])
 		{
-			iReturn = a[3];
-			if (m_bBonePartsConnect[ a[4] ])
+			iReturn = iLegParts[3];
+			if (m_bBonePartsConnect[ iLegParts[4] ])
 			{
-				iReturn = a[4];
-				if (m_bBonePartsConnect[ a[5] ])
+				iReturn = iLegParts[4];
+				if (m_bBonePartsConnect[ iLegParts[5] ])
 				{
-					iReturn = a[5];
+					iReturn = iLegParts[5];
 				}
 			}
 		}
