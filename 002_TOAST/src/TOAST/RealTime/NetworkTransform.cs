@@ -1,6 +1,7 @@
 using System.Linq;
 using Cocoon;
 using Cocoon.Data;
+using LadyBug.Operations;
 using UnityEngine;
 
 namespace TOAST.RealTime
@@ -93,10 +94,10 @@ namespace TOAST.RealTime
 		/// <summary>
 		/// Keys into the DataObject; sender and receiver must use the same key for each field.
 		/// </summary>
-		private const byte TransformPositionCodec = 6;
-		private const byte TransformVelocityCodec = 7;
-		private const byte TransformRotationCodec = 8;
-		private const byte TransformAngularVelocityCodec = 9;
+		private const byte TransformPositionCodec = (byte)ParameterCode.Position;
+		private const byte TransformVelocityCodec = (byte)ParameterCode.Velocity;
+		private const byte TransformRotationCodec = (byte)ParameterCode.Rotation;
+		private const byte TransformAngularVelocityCodec = (byte)ParameterCode.AngularVelocity;
 
 		[SerializeField]
 		private AxisSyncMode m_SyncRotationAxis = AxisSyncMode.AxisXYZ;
@@ -435,16 +436,16 @@ namespace TOAST.RealTime
                     data.SetFloat(TransformAngularVelocityCodec, angularVelocity.z);
                     break;
                 case AxisSyncMode.AxisXY:
-                    var vX = new float[] { angularVelocity.x, angularVelocity.y };
-                    data.SetFloats(TransformAngularVelocityCodec, vX);
+                    var vXY = new float[] { angularVelocity.x, angularVelocity.y };
+                    data.SetFloats(TransformAngularVelocityCodec, vXY);
                     break;
                 case AxisSyncMode.AxisXZ:
-                    var vY = new float[] { angularVelocity.x, angularVelocity.z };
-                    data.SetFloats(TransformAngularVelocityCodec, vY);
+                    var vXZ = new float[] { angularVelocity.x, angularVelocity.z };
+                    data.SetFloats(TransformAngularVelocityCodec, vXZ);
                     break;
                 case AxisSyncMode.AxisYZ:
-                    var vZ = new float[] { angularVelocity.y, angularVelocity.z };
-                    data.SetFloats(TransformAngularVelocityCodec, vZ);
+                    var vYZ = new float[] { angularVelocity.y, angularVelocity.z };
+                    data.SetFloats(TransformAngularVelocityCodec, vYZ);
                     break;
                 case AxisSyncMode.AxisXYZ:
                     var vXYZ = new float[] { angularVelocity.x, angularVelocity.y, angularVelocity.z };
@@ -472,16 +473,16 @@ namespace TOAST.RealTime
                     WriteAngle(data, rotation.eulerAngles.z);
                     break;
                 case AxisSyncMode.AxisXY:
-                    var vX = new float[] { rotation.eulerAngles.x, rotation.eulerAngles.y };
-                    WriteAngles(data, vX);
+                    var vXY = new float[] { rotation.eulerAngles.x, rotation.eulerAngles.y };
+                    WriteAngles(data, vXY);
                     break;
                 case AxisSyncMode.AxisXZ:
-                    var vY = new float[] { rotation.eulerAngles.x, rotation.eulerAngles.z };
-                    WriteAngles(data, vY);
+                    var vXZ = new float[] { rotation.eulerAngles.x, rotation.eulerAngles.z };
+                    WriteAngles(data, vXZ);
                     break;
                 case AxisSyncMode.AxisYZ:
-                    var vZ = new float[] { rotation.eulerAngles.y, rotation.eulerAngles.z };
-                    WriteAngles(data, vZ);
+                    var vYZ = new float[] { rotation.eulerAngles.y, rotation.eulerAngles.z };
+                    WriteAngles(data, vYZ);
                     break;
                 case AxisSyncMode.AxisXYZ:
                     var vXYZ = new float[] { rotation.eulerAngles.x, rotation.eulerAngles.y, rotation.eulerAngles.z };
@@ -656,16 +657,16 @@ namespace TOAST.RealTime
                     spin.Set(0, 0, z);
                     break;
                 case AxisSyncMode.AxisXY:
-                    var vX = data.GetValue<float[]>(TransformAngularVelocityCodec);
-                    spin.Set(vX[0], vX[1], 0);
+                    var vXY = data.GetValue<float[]>(TransformAngularVelocityCodec);
+                    spin.Set(vXY[0], vXY[1], 0);
                     break;
                 case AxisSyncMode.AxisXZ:
-                    var vY = data.GetValue<float[]>(TransformAngularVelocityCodec);
-                    spin.Set(vY[0], 0, vY[1]);
+                    var vXZ = data.GetValue<float[]>(TransformAngularVelocityCodec);
+                    spin.Set(vXZ[0], 0, vXZ[1]);
                     break;
                 case AxisSyncMode.AxisYZ:
-                    var vZ = data.GetValue<float[]>(TransformAngularVelocityCodec);
-                    spin.Set(0, vZ[0], vZ[1]);
+                    var vYZ = data.GetValue<float[]>(TransformAngularVelocityCodec);
+                    spin.Set(0, vYZ[0], vYZ[1]);
                     break;
                 case AxisSyncMode.AxisXYZ:
                     var vXYZ = data.GetValue<float[]>(TransformAngularVelocityCodec);
@@ -764,18 +765,18 @@ namespace TOAST.RealTime
                     rot.eulerAngles = temp;
                     break;
                 case AxisSyncMode.AxisXY:
-                    var vX = ReadAngles(data);
-                    temp.Set(vX[0], vX[1], 0);
+                    var vXY = ReadAngles(data);
+                    temp.Set(vXY[0], vXY[1], 0);
                     rot.eulerAngles = temp;
                     break;
                 case AxisSyncMode.AxisXZ:
-                    var vY = ReadAngles(data);
-                    temp.Set(vY[0], 0, vY[1]);
+                    var vXZ = ReadAngles(data);
+                    temp.Set(vXZ[0], 0, vXZ[1]);
                     rot.eulerAngles = temp;
                     break;
                 case AxisSyncMode.AxisYZ:
-                    var vZ = ReadAngles(data);
-                    temp.Set(0, vZ[0], vZ[1]);
+                    var vYZ = ReadAngles(data);
+                    temp.Set(0, vYZ[0], vYZ[1]);
                     rot.eulerAngles = temp;
                     break;
                 case AxisSyncMode.AxisXYZ:
